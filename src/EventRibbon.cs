@@ -32,7 +32,7 @@ internal sealed class EventHero : StudioCard
             var sheet = Composer.Paper(item);
             // Scales the paper so its longer side is 430 px; a 1200×1800 sheet becomes 286×430.
             var scale = 430d / Math.Max(sheet.Width, sheet.Height);
-            this.preview = Composer.RenderPreview(item, store, new Size((int)(sheet.Width * scale), (int)(sheet.Height * scale)));
+            this.preview = Composer.RenderPreview(item, store, new Size((int)(sheet.Width * scale), (int)(sheet.Height * scale)), null);
         }
         catch
         {

@@ -111,7 +111,7 @@ namespace TalvoVex.Native
             // old value until the control changes.
             var size=Ui.Number((decimal)Composer.Bound(Value.design.size,16,64),16,64,0);size.ValueChanged+=delegate{Value.design.size=(double)size.Value;MarkChanged();};
             editor.Controls.Add(Pair(Field("Typeface", typeface), Field("Font size", size), 75));
-            var textX=new DesignSlider("Caption X %",Value.design.x,5,95), textY=new DesignSlider("Caption Y %",Value.design.y,5,95);textX.ValueChanged=delegate(double v){Value.design.x=v;MarkChanged();};textY.ValueChanged=delegate(double v){Value.design.y=v;MarkChanged();};
+            DesignSlider textX=new DesignSlider("Caption X %",Value.design.x,5,95), textY=new DesignSlider("Caption Y %",Value.design.y,5,95);textX.ValueChanged=delegate(double v){Value.design.x=v;MarkChanged();};textY.ValueChanged=delegate(double v){Value.design.y=v;MarkChanged();};
             editor.Controls.Add(Pair(ColorButton("Text color",delegate{return Value.design.color;},delegate(string c){Value.design.color=c;}),ColorButton("Background",delegate{return Value.design.background;},delegate(string c){Value.design.background=c;}),46));editor.Controls.Add(Pair(textX,textY,66));
             var frames = Section(column, "04", "Frame border", 166);
             var frameWidth=new DesignSlider("Border width",Value.design.frameWidth,0,15);

@@ -12,6 +12,15 @@ namespace TalvoVex.Native
         public string templateFile = "";
         public Dictionary<string, List<PhotoFrame>> frameLayouts = new Dictionary<string, List<PhotoFrame>>();
     }
+    /// <summary>
+    /// One photo opening on the print, in percent of the paper; zoom and pan place the photo inside it.
+    /// </summary>
+    public sealed class PhotoFrame
+    {
+        public double x, y, w, h, zoom = 1, panX, panY;
+        public PhotoFrame() { }
+        public PhotoFrame(double x, double y, double w, double h) { this.x = x; this.y = y; this.w = w; this.h = h; }
+    }
     public sealed class BoothEvent
     {
         public string id = Guid.NewGuid().ToString(), title = "My First Event", date = DateTime.Today.ToString("yyyy-MM-dd");

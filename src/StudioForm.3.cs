@@ -53,7 +53,7 @@ namespace TalvoVex.Native
             Panel captureBar = new Panel { Dock=DockStyle.Bottom, Height=82, Padding=new Padding(0,17,0,8) };
             // Only one capture session can run at a time. A second press is ignored until the
             // current task has completed.
-            startCaptureButton = IconButton("Start capture", "camera", delegate { if (captureTask == null || captureTask.IsCompleted) captureTask = Run(CaptureSession); }, true); startCaptureButton.AutoSize = false; startCaptureButton.Size = new Size(190, 47); startCaptureButton.Tag="capture-setting";
+            startCaptureButton = IconButton("Start capture", "camera", delegate { if (captureTask == null || captureTask.IsCompleted) captureTask = BeginCaptureAsync(); }, true); startCaptureButton.AutoSize = false; startCaptureButton.Size = new Size(190, 47); startCaptureButton.Tag="capture-setting";
             // Cancel signals both the session token and the hardware, so a capture blocked inside
             // the device also stops.
             cancelCaptureButton = IconButton("Cancel", "back", delegate { if (cancellation != null) cancellation.Cancel(); hardware.Cancel(); }, false); cancelCaptureButton.AutoSize = false; cancelCaptureButton.Size = new Size(98, 42); cancelCaptureButton.Visible = false;
@@ -118,7 +118,7 @@ namespace TalvoVex.Native
         private void ShowLayout()
         {
             if (store.Selected == null) { Page("Print Layout", "Create an event to start designing.").Controls.Add(IconButton("New Event", "plus", CreateEvent, true)); return; }
-            LayoutEditorView editor = new LayoutEditorView(store.Selected, store, delegate { return RequireActivation(); }); editor.Saved = delegate {
+            LayoutEditorView editor = new LayoutEditorView(store.Selected, store, delegate { return VerifyOperation(); }); editor.Saved = delegate {
                 // The editor's value is deep-copied through a JSON round trip, so later edits in
                 // the editor cannot change the stored event before the next save. If saving fails,
                 // the previous event is put back and the error is rethrown, so AcceptSaved and
@@ -165,7 +165,7 @@ namespace TalvoVex.Native
             detail.Controls.Add(IconButton("Save a copy","download",delegate { using(SaveFileDialog picker=new SaveFileDialog{ FileName="TalvoVex-"+Clock.Date(record.createdAt).ToString("yyyyMMdd-HHmmss")+"."+record.ext,Filter=record.ext.ToUpperInvariant()+" file|*."+record.ext }) if(picker.ShowDialog(this)==DialogResult.OK) Try(delegate { if(!string.Equals(Path.GetFullPath(path),Path.GetFullPath(picker.FileName),StringComparison.OrdinalIgnoreCase)) File.Copy(path,picker.FileName,true); }); },record.type=="video"||record.type=="gif"||record.type=="boomerang"));
             // The share button is built for every record but only shown for non-video extensions.
             // It is disposed when it is not added, because nothing else would own it.
-            StudioButton share=(StudioButton)Ui.AsyncButton(String.IsNullOrEmpty(cloudToken) ? "Set up QR sharing" : "Share with QR",delegate{return ShareCapture(record);},false); share.IconName="qr"; if(record.ext!="avi"&&record.ext!="mp4") detail.Controls.Add(share); else share.Dispose();
+            StudioButton share=(StudioButton)Ui.AsyncButton(String.IsNullOrEmpty(cloudToken) ? "Set up QR sharing" : "Share with QR",delegate{return ConfigureAndShareQr(record);},false); share.IconName="qr"; if(record.ext!="avi"&&record.ext!="mp4") detail.Controls.Add(share); else share.Dispose();
             // Photoman captures return to Photoman, and all others start a new session for the
             // same record.
             StudioButton fresh=IconButton(record.type=="photoman"?"Back to Photoman":"New session","camera",delegate { if(record.type=="photoman") Navigate("photoman"); else NewSessionFor(record); },false); fresh.Margin=new Padding(0,12,0,8); detail.Controls.Add(fresh);

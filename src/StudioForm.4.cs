@@ -41,16 +41,7 @@ sealed partial class StudioForm : Form
         var location = Ui.Label(store.Root, 9, false); location.Tag = "stretch"; location.AutoSize = false; location.AutoEllipsis = true; location.Height = 24;
         folders.Controls.Add(location);
         folders.Controls.Add(IconButton("Open studio folder", "folder", delegate { Ui.Open(store.Root); }));
-        var imported = (StudioButton)Ui.AsyncButton("Import browser data", async delegate {
-            using (var dialog = new OpenFileDialog{Filter="TalvoVex browser export|talvovex-export.json;*.json"})
-                if (dialog.ShowDialog(this) == DialogResult.OK) {
-                    var envelopeSerializer = new JavaScriptSerializer{MaxJsonLength=2147483647};
-                    var envelope = envelopeSerializer.Deserialize<Dictionary<string,object>>(File.ReadAllText(dialog.FileName));
-                    if (envelope == null || (string)((Dictionary<string,object>)envelope["payload"])["kind"] != "talvovex-export" || !(bool)envelope["trusted"]) throw new InvalidOperationException("This export's browser signature is not verified. Use the normal unmodified Export all data file.");
-                    if (store.State.events.Count != 0 || store.State.captures.Count != 0) throw new InvalidOperationException("Import browser data once on a fresh native studio to avoid mixing archives.");
-                    if (MessageBox.Show(this, "Create a native backup before importing", "TalvoVex", MessageBoxButtons.OKCancel) == DialogResult.OK && MessageBox.Show(this, "Copy the exported media files into the same folder as the JSON before continuing", "TalvoVex", MessageBoxButtons.OKCancel) == DialogResult.OK) store.Import(File.ReadAllText(dialog.FileName), Path.GetDirectoryName(dialog.FileName));
-                }
-        }, false, null);
+        var imported = (StudioButton)Ui.AsyncButton("Import browser data", ImportBrowserExport, false, null);
         plate.Controls.Add(imported);
         plate.Controls.Add(Ui.Button(string.IsNullOrEmpty(cloudToken) ? "Set up QR sharing" : "QR sharing settings", delegate { if (ConfigureQr()) workflowNotice.ShowMessage("QR sharing connected. Photos are uploaded only after you choose Share with QR and confirm."); }));
         plate.Controls.Add(Ui.Label("Export your original browser studio first. Your existing native files are kept.", 9, false));
@@ -100,29 +91,6 @@ sealed partial class StudioForm : Form
         if (boothReadiness != null && !boothReadiness.IsDisposed) boothReadiness.Text = !license.Active ? "Activation required before capturing." : cameraTransition ? "Connecting to the camera…" : !motionAllowed ? "This camera source supports Photo only. Use a webcam for motion modes." : !ready ? "Enable your camera to start." : ModeDescription() + " · SPACE to capture";
         if (preview != null && !preview.IsDisposed && !busy && !ready) { preview.Overlay = "Enable your camera"; preview.SmallText = "Choose Enable camera above. Your photos will appear here."; preview.Invalidate(); }
     }
-    async Task ToggleCamera()
-    {
-        if (cameraTransition) { if (connectionCancellation != null) connectionCancellation.Cancel(); return; }
-        if (webcam.IsReady || hardwareTested) { await DisconnectCamera(); return; }
-        if (store.Selected == null) { ShowError("Choose or create an event before enabling the camera."); return; }
-        bool wasBusy = busy; busy = true; cameraTransition = true; connectionCancellation = new CancellationTokenSource(); RefreshBoothReadiness();
-        try {
-            var token = connectionCancellation.Token;
-            if (await Task.Run(() => webcam.InitializeAsync(token), token)) {
-                store.State.source="webcam"; store.Save(); hardwareTested=false; if(preview!=null)preview.Visible=true;
-                if (!token.IsCancellationRequested && ReferenceEquals(content.Controls.OfType<Control>().FirstOrDefault(), cameraPowerButton?.FindForm())) RenderBooth();
-                RefreshBoothReadiness();
-            } else if (!webcam.IsCancelled) ShowError("No working camera was found. Plug it in and choose Enable camera again.");
-        } catch(OperationCanceledException){} catch (Exception error) { if(!webcam.IsCancelled)ShowError(error.Message); }
-        finally { cameraTransition=false; busy=wasBusy; if(connectionCancellation!=null){connectionCancellation.Dispose();connectionCancellation=null;} RefreshBoothReadiness(); }
-    }
-    async Task DisconnectCamera()
-    {
-        cameraTransition=true; RefreshBoothReadiness();
-        try { await Task.Run(() => { webcam.Disconnect(); hardware.Close(); }); }
-        catch(Exception error) { ShowError("The camera may still be in use: " + error.Message); }
-        finally { cameraTransition=false; hardwareTested=false; RefreshBoothReadiness(); if(page=="booth")OpenCameraSettings(); }
-    }
 
     void ReturnToGallery() { ShowGallery(galleryPage, galleryAll); }
     void NewSessionFor(CaptureRecord capture)
@@ -136,14 +104,6 @@ sealed partial class StudioForm : Form
         return owner is Button||owner is CheckBox||owner is ComboBox||owner is TextBoxBase||owner is NumericUpDown||owner is TrackBar;
     }
     protected override bool ProcessCmdKey(ref Message message,Keys keys){ if(keys==(Keys.Control|Keys.S)){ IDraftEditor editor=content.Controls.Cast<Control>().OfType<IDraftEditor>().FirstOrDefault(); if(editor!=null){ Try(delegate{editor.TrySaveChanges();}); return true; } } return base.ProcessCmdKey(ref message,keys); }
-    async Task<bool> VerifyOperation(CancellationToken token)
-    {
-        var view=license.LastView;
-        var recovery=await license.VerifyAsync(token);
-        bool changed=license.LastView==view; license.LastView=view;
-        Text=changed?"TalvoVex — refreshing activation; retry when the server responds":license.Active?"TalvoVex":"TalvoVex — activation required"; RefreshBoothReadiness();
-        return recovery==LicenseResult.Valid&&license.Active;
-    }
     void OnEventChoiceChanged(Object sender,EventArgs e){
             if(updatingEvents||busy)return;var selected=eventChoice.SelectedItem as BoothEvent;if(selected==null)return;SelectEvent(selected);}
     void OpenHardwareDriver(){
@@ -167,7 +127,7 @@ sealed partial class StudioForm : Form
 async Task ConfigureAndShareQr(CaptureRecord record)
 {
     if(string.IsNullOrEmpty(cloudToken)){ if(ConfigureQr())ShowReview(record); return; }
-    await CloudQr(record);
+    await ShareQr(record);
 }
 async void RunPhotomanPoll()
 {
@@ -183,7 +143,7 @@ async Task StartPhotoman(bool includeExisting)
     StopPhotoman(); int generation = photomanGeneration; string selectedId = store.Selected.id;
     photomanStarting = true; RefreshPhotoman();
     try {
-        if (!await RequireActivation() || generation != photomanGeneration || store.Selected == null || store.Selected.id != selectedId || closing || IsDisposed) return;
+        if (!await VerifyOperation() || generation != photomanGeneration || store.Selected == null || store.Selected.id != selectedId || closing || IsDisposed) return;
         photomanInbox = new PhotomanInbox(fullRoot, includeExisting, null); photomanEventId = selectedId; photomanImported = photomanSkipped = 0; photomanMessage = "Watching for new JPEG / PNG photos. Originals stay in the transfer folder."; photomanTimer.Start();
     } finally { photomanStarting = false; RefreshPhotoman(); }
 }

@@ -20,16 +20,16 @@ internal sealed partial class StudioForm : Form {
     /// </summary>
     async Task ImportPhotomanAsync(){
         if(photomanImporting||photomanInbox==null||busy||cameraTransition||closing)return;photomanImporting=true;var inbox=photomanInbox;var generation=photomanGeneration;
-        try{var files=(await Task.Run(()=>inbox.PendingFiles())).Take(8).ToList();foreach(var path in files){
+        try{var files=(await Task.Run(()=>inbox.Ready())).Take(8).ToList();foreach(var path in files){
             if(generation!=photomanGeneration||closing||IsDisposed)break;
             // An IOException leaves the file pending, so a file still being written is retried on
             // a later pass; permission and format errors mark it complete and count it as skipped.
-            byte[] original;try{original=await Task.Run(()=>File.ReadAllBytes(path));}catch(IOException){continue;}catch(UnauthorizedAccessException){inbox.Complete(path);photomanSkipped++;photomanMessage="Cannot read "+Path.GetFileName(path)+". Check folder permissions.";continue;}catch(InvalidDataException ex){inbox.Complete(path);photomanSkipped++;photomanMessage=ex.Message;continue;}
+            byte[] original;try{original=await Task.Run(()=>PhotomanInbox.Read(path));}catch(IOException){continue;}catch(UnauthorizedAccessException){inbox.Complete(path);photomanSkipped++;photomanMessage="Cannot read "+Path.GetFileName(path)+". Check folder permissions.";continue;}catch(InvalidDataException ex){inbox.Complete(path);photomanSkipped++;photomanMessage=ex.Message;continue;}
             var fingerprint=PhotomanInbox.Fingerprint(original);var eventId=photomanEventId;
             if(generation!=photomanGeneration)break;
             // Duplicates are matched by fingerprint within the same event only, so the same photo
             // can still be imported into another event.
-            if(store.State.captures.Any(c=>c.eventId==eventId&&c.photomanFingerprint==fingerprint)){inbox.Complete(path);photomanSkipped++;continue;}
+            if(store.State.captures.Any(c=>c.eventId==eventId&&c.sourceFingerprint==fingerprint)){inbox.Complete(path);photomanSkipped++;continue;}
             // The license is checked per file after the duplicate test, so skipped duplicates
             // never need activation; a failed check stops importing altogether.
             if(!await license.Check()){UpdateSubscription();StopPhotoman();photomanMessage="Activation is needed to continue importing. Open Activation to renew.";break;}if(generation!=photomanGeneration||closing||IsDisposed)break;
@@ -48,7 +48,7 @@ internal sealed partial class StudioForm : Form {
     }
 
     async Task<CaptureRecord> RecordFlipbook(BoothEvent ev, CancellationToken token){
-        await Countdown(ev.countdown,"Move slowly for your flipbook.",token);var jpeg=new List<byte[]>();var previews=new List<Bitmap>();
+        await WaitCountdown(ev.countdown,"Move slowly for your flipbook.",token);var jpeg=new List<byte[]>();var previews=new List<Bitmap>();
         try{var watch=Stopwatch.StartNew();
         // Frames are paced against a stopwatch at 8 per second (frame i is due at (i+1)*125 ms),
         // so slow frames shorten the next wait rather than adding drift; 48 frames take about 6
@@ -68,7 +68,7 @@ internal sealed partial class StudioForm : Form {
     }
     void PrintFlipbookFrames(CaptureRecord record){
         using(var archive=ZipFile.OpenRead(store.Resolve(record.bundleFile??record.file)))using(var doc=new PrintDocument()){
-            var manifest=Flipbook.ReadManifest(archive);int pageIndex=0;doc.DocumentName="TalvoVex flipbook frames";
+            var manifest=Flipbook.Manifest(archive);int pageIndex=0;doc.DocumentName="TalvoVex flipbook frames";
             // pageIndex is reset on every print run, because the same document can be printed
             // again after preview or retry.
             doc.BeginPrint+=(s,e)=>pageIndex=0;

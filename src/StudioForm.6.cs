@@ -56,15 +56,16 @@ namespace TalvoVex.Native
                 if (!await VerifyOperation(token)) return;
                 if (store.State.source == "webcam")
                 {
-                    var cams = await Task.Run(() => Video.GetCaptureDevices());
-                    // Prefers a device whose name contains "webcam" or "camera", ignoring case,
-                    // and otherwise takes the first device found. Null only when no device exists.
-                    var webcamDevice = cams.FirstOrDefault(d => d.Name.IndexOf("webcam", StringComparison.OrdinalIgnoreCase) >= 0 || d.Name.IndexOf("camera", StringComparison.OrdinalIgnoreCase) >= 0) ?? cams.FirstOrDefault();
+                    var cams = await Task.Run(() => EnumerateCameras());
+                    // Uses the device saved in camera setup while it is still present, else prefers a
+                    // device whose name contains "webcam" or "camera", ignoring case, and otherwise takes
+                    // the first device found. Null only when no device exists.
+                    var webcamDevice = cams.FirstOrDefault(IsSavedCamera) ?? cams.FirstOrDefault(d => d.Name.IndexOf("webcam", StringComparison.OrdinalIgnoreCase) >= 0 || d.Name.IndexOf("camera", StringComparison.OrdinalIgnoreCase) >= 0) ?? cams.FirstOrDefault();
                     if (webcamDevice == null) throw new InvalidOperationException("No webcam detected. Connect a camera and allow desktop camera access in Windows Settings.");
-                    // Takes the first JPEG mode of at least 1280x720, then the largest JPEG mode
+                    // Takes the saved format when offered, then the first JPEG mode of at least 1280x720, then the largest JPEG mode
                     // by pixel count, then an RGB24 or BGR24 mode. First throws when none of these
                     // exist.
-                    var ch = webcamDevice.Characteristics.FirstOrDefault(c => c.PixelFormat == PixelFormats.JPEG && c.Width >= 1280 && c.Height >= 720) ?? 
+                    var ch = webcamDevice.Characteristics.FirstOrDefault(IsSavedFormat) ?? webcamDevice.Characteristics.FirstOrDefault(c => c.PixelFormat == PixelFormats.JPEG && c.Width >= 1280 && c.Height >= 720) ?? 
                         webcamDevice.Characteristics.Where(c => c.PixelFormat == PixelFormats.JPEG).OrderByDescending(c => c.Width * c.Height).FirstOrDefault() ??
                         webcamDevice.Characteristics.First(c => c.PixelFormat == PixelFormats.RGB24 || c.PixelFormat == PixelFormats.BGR24);
                     // The chosen device and format are saved only after Start succeeds.
@@ -75,7 +76,8 @@ namespace TalvoVex.Native
                 else
                 {
                     if (preview != null) { preview.Overlay = store.State.source == "folder" ? "Take a test photo in your camera software now" : "Taking a test photo…"; preview.Invalidate(); }
-                    var t = await Task.Run<object>(async () => (object)await hardware.TakePhotoAsync(token));
+                    // The test photo; digiCamControl cameras are listed first so the saved camera id is known.
+                    var t = await Task.Run(() => { if (store.State.source == "dcc") hardware.Status(); return CaptureHardwarePreview(); });
                     var sample = (CameraPhoto)t; hardwareTested = true;
                     // The preview gets its own Bitmap copy because the decoded image is disposed
                     // when the using block ends.
@@ -112,7 +114,7 @@ namespace TalvoVex.Native
         {
             if (busy || cameraTransition) return;
             CameraSetupDialog dialog;
-            using (dialog = new CameraSetupDialog(store.State, new CameraCatalog(hardware), () => { if (store.State.source == "webcam") webcam.ApplyPreferences(store.State); }))
+            using (dialog = new CameraSetupDialog(store.State, new CameraCatalog(hardware), OpenHardwareDriver))
             {
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
                 // A deep copy made by a JSON round trip, so a failed save can restore the prior

@@ -43,7 +43,7 @@ namespace TalvoVex.Native {
                     for(var i = 0; i < evt.shots; i++) {
                         // Only the first shot gets the full countdown. Later shots wait at most 3
                         // seconds, or less when the event countdown is shorter.
-                        await Countdown(i == 0 ? evt.countdown : Math.Min(3, evt.countdown), "Photo " + (i + 1) + " of " + evt.shots, token);
+                        await WaitCountdown(i == 0 ? evt.countdown : Math.Min(3, evt.countdown), "Photo " + (i + 1) + " of " + evt.shots, token);
                         System.Drawing.Bitmap raw;
                         if(store.State.source == "webcam") {
                             raw = webcam.Snapshot();
@@ -53,16 +53,16 @@ namespace TalvoVex.Native {
                                 preview.Overlay = "Waiting for the camera…";
                                 preview.Invalidate();
                             }
-                            var photo = (CameraPhoto)await System.Threading.Tasks.Task.Run(() => cameras.Capture(store.Root, store.State.camera, evt.photoEffect));
+                            var photo = (CameraPhoto)await System.Threading.Tasks.Task.Run(() => CaptureHardwarePhoto());
                             raw = DecodePhoto(photo.image);
                             if(!string.IsNullOrEmpty(photo.warning)) {
                                 status.Text = photo.warning;
                             }
                         }
-                        // The raw frame is disposed here. Only the processed strip stays in
+                        // The raw frame is disposed here. Only the processed photo stays in
                         // frames, and the finally block disposes it.
                         using(raw) {
-                            frames.Add(await System.Threading.Tasks.Task.Run(() => MakeStrip(new[] { raw }, 1, false, evt.photoEffect, evt.overlay)));
+                            frames.Add(await System.Threading.Tasks.Task.Run(() => ProcessPhoto(raw, evt, captureChroma)));
                         }
                         token.ThrowIfCancellationRequested();
                         if(preview != null) {
@@ -76,11 +76,10 @@ namespace TalvoVex.Native {
                         await System.Threading.Tasks.Task.Delay(300, token);
                     }
                     token.ThrowIfCancellationRequested();
-                    // Only the first processed frame is encoded and saved, even when the event
-                    // takes several shots.
+                    // The event's print, with the processed shots in its frames, is encoded and saved.
                     var png = await System.Threading.Tasks.Task.Run(() => {
                         using(var ms = new MemoryStream()) {
-                            frames[0].Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                            using(var print = Composer.Render(evt, frames, store, false)) print.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                             return ms.ToArray();
                         }
                     });
@@ -90,13 +89,13 @@ namespace TalvoVex.Native {
                     record = store.SaveCapture(png, evt.id, "photo", "png");
                 }
                 else if(captureMode == "gif" || captureMode == "boomerang") {
-                    await Countdown(evt.countdown, "Move a little. Make a memory.", token);
+                    await WaitCountdown(evt.countdown, "Move a little. Make a memory.", token);
                     var count = captureMode == "gif" ? 6 : 8;
                     var delay = captureMode == "gif" ? 320 : 145;
                     for(var i = 0; i < count; i++) {
                         token.ThrowIfCancellationRequested();
                         using(var raw = webcam.Snapshot()) {
-                            frames.Add(await System.Threading.Tasks.Task.Run(() => MakeStrip(new[] { raw }, 1, false, evt.photoEffect, evt.overlay)));
+                            frames.Add(await System.Threading.Tasks.Task.Run(() => ProcessPhoto(raw, evt, captureChroma)));
                         }
                         await System.Threading.Tasks.Task.Delay(delay, token);
                     }
@@ -105,22 +104,22 @@ namespace TalvoVex.Native {
                     // frames in all. This expects at least two frames, since Take gets a negative
                     // count otherwise.
                     var output = captureMode == "boomerang" ? frames.Concat(frames.Skip(1).Take(frames.Count - 2).Reverse()).ToList() : frames;
-                    var animation = await System.Threading.Tasks.Task.Run(() => MakeAnimatedGif(output));
+                    var animation = await System.Threading.Tasks.Task.Run(() => GifWriter.Encode(output, 480, 320, delay));
                     token.ThrowIfCancellationRequested();
                     record = store.SaveCapture(animation, evt.id, captureMode, "gif");
                 }
                 else if(captureMode == "flipbook") {
-                    record = await CaptureFlipbook(evt, token);
+                    record = await RecordFlipbook(evt, token);
                 }
                 else {
-                    await Countdown(evt.countdown, "Video starts now · no audio", token);
+                    await WaitCountdown(evt.countdown, "Video starts now · no audio", token);
                     var jpeg = new List<byte[]>();
                     var sw = System.Diagnostics.Stopwatch.StartNew();
                     for(var i = 0; i < 70; i++) {
                         token.ThrowIfCancellationRequested();
                         byte[] data;
                         using(var raw = webcam.Snapshot()) {
-                            data = await System.Threading.Tasks.Task.Run(() => { using(var strip = MakeStrip(new[] { raw }, 1, false, evt.photoEffect, evt.overlay)) { using(var ms = new MemoryStream()) { strip.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg); return ms.ToArray(); } } });
+                            data = await System.Threading.Tasks.Task.Run(() => { using(var processed = ProcessPhoto(raw, evt, captureChroma)) using(var frame = PhotoImages.Card(processed, 1280, 720)) { return PhotoImages.Jpeg(frame); } });
                         }
                         token.ThrowIfCancellationRequested();
                         jpeg.Add(data);
@@ -137,7 +136,7 @@ namespace TalvoVex.Native {
                             await System.Threading.Tasks.Task.Delay(due, token);
                         }
                     }
-                    var avi = await System.Threading.Tasks.Task.Run(() => MakeMjpegAvi(jpeg, 1280, 720, 10));
+                    var avi = await System.Threading.Tasks.Task.Run(() => AviWriter.Encode(jpeg, 1280, 720, 10));
                     token.ThrowIfCancellationRequested();
                     record = store.SaveCapture(avi, evt.id, "video", "avi");
                 }

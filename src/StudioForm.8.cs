@@ -39,13 +39,6 @@ namespace TalvoVex.Native
             catch (WebException error) { if (error.Response != null) error.Response.Dispose(); throw new InvalidOperationException("Cloud QR bridge could not be reached or rejected the request. Check its configuration and token."); }
             using var dialog = new WinForms.Form(); Ui.Style(dialog, "Scan for your softcopy", 570, 640); var panel = Ui.Column(); dialog.Controls.Add(panel); panel.Controls.Add(Ui.Label("Scan. Save. Keep the memory.", 21, true)); using var qr = DecodePhoto(Convert.ToString(payload["qrDataUrl"])); var pic = new WinForms.PictureBox { Image = qr, Size = new Size(350, 350), SizeMode = WinForms.PictureBoxSizeMode.Zoom }; panel.Controls.Add(pic); panel.Controls.Add(Ui.Label("Scan with your phone, then save the image. Link expires in 24 hours.", 10, false)); var url = Convert.ToString(payload["url"]); panel.Controls.Add(Ui.Button("Copy guest link", () => WinForms.Clipboard.SetText(url))); panel.Controls.Add(Ui.Button("Close", () => dialog.Close())); dialog.ShowDialog(this); }
 
-        private IEnumerable<SubscriptionBanner> DescendantBanners(WinForms.Control parent) {
-            // Searches depth-first through every nested control, not just direct children.
-            foreach (WinForms.Control child in parent.Controls) { if (child is SubscriptionBanner banner) yield return banner; foreach (var nested in DescendantBanners(child)) yield return nested; } }
-
-        private static IEnumerable<WinForms.Control> DescendantsOf(WinForms.Control parent) {
-            foreach (WinForms.Control child in parent.Controls) { yield return child; foreach (var nested in DescendantsOf(child)) yield return nested; } }
-
         private async Task ImportBrowserExport() {
             using (var dialog = new WinForms.OpenFileDialog { Filter = "TalvoVex browser export|*.talvovex.json;*.json" }) {
                 if (dialog.ShowDialog(this) != WinForms.DialogResult.OK) return;
