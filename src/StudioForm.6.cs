@@ -62,9 +62,9 @@ namespace TalvoVex.Native
                     // the first device found. Null only when no device exists.
                     var webcamDevice = cams.FirstOrDefault(IsSavedCamera) ?? cams.FirstOrDefault(d => d.Name.IndexOf("webcam", StringComparison.OrdinalIgnoreCase) >= 0 || d.Name.IndexOf("camera", StringComparison.OrdinalIgnoreCase) >= 0) ?? cams.FirstOrDefault();
                     if (webcamDevice == null) throw new InvalidOperationException("No webcam detected. Connect a camera and allow desktop camera access in Windows Settings.");
-                    // Takes the saved format when offered, then the first JPEG mode of at least 1280x720, then the largest JPEG mode
-                    // by pixel count, then an RGB24 or BGR24 mode. First throws when none of these
-                    // exist.
+                    // Takes the saved format while the device offers it, then the first JPEG mode of at
+                    // least 1280x720, then the largest JPEG mode by pixel count, then an RGB24 or BGR24
+                    // mode. First throws when none of these exist.
                     var ch = webcamDevice.Characteristics.FirstOrDefault(IsSavedFormat) ?? webcamDevice.Characteristics.FirstOrDefault(c => c.PixelFormat == PixelFormats.JPEG && c.Width >= 1280 && c.Height >= 720) ?? 
                         webcamDevice.Characteristics.Where(c => c.PixelFormat == PixelFormats.JPEG).OrderByDescending(c => c.Width * c.Height).FirstOrDefault() ??
                         webcamDevice.Characteristics.First(c => c.PixelFormat == PixelFormats.RGB24 || c.PixelFormat == PixelFormats.BGR24);
