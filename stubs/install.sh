@@ -11,5 +11,7 @@ if [ -n "$need" ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null
 fi
+# No sound card here: ALSA's default device is the null device, so the countdown beep returns at once.
+[ -e /etc/asound.conf ] || printf 'pcm.!default { type null }\n' > /etc/asound.conf
 command -v node >/dev/null || { apt-get update -qq; DEBIAN_FRONTEND=noninteractive apt-get install -y -qq nodejs npm >/dev/null; }
 [ -d stubs/qr-bridge/node_modules/qrcode ] || (cd stubs/qr-bridge && npm ci --silent --no-audit --no-fund)

@@ -13,10 +13,6 @@ using Xunit;
 
 public class BoothTests
 {
-    // Without a sound card Mono's SystemSounds.Beep (one per countdown tick) blocks a pool thread for
-    // seconds; spare pool threads keep the capture's timers and background work on time.
-    static BoothTests() { System.Threading.ThreadPool.SetMinThreads(16, 16); }
-
     [Fact]
     public void CameraSetupListsTheVirtualWebcamAndTheNextConnectUsesTheChoice()
     {
