@@ -51,7 +51,6 @@ namespace TalvoVex.Native {
   /// </summary>
   void Preview(object sender,EventArgs e){if(page!="booth"||busy||preview==null||preview.IsDisposed||store.Selected==null)return;using(var frame=webcam.Preview()){if(frame==null)return;if(cameraPowerButton!=null&&cameraPowerButton.Text=="Enable camera"){preview.Overlay="";RefreshBoothReadiness();}preview.SetFrame(chromaPreview.Apply(frame,store.Selected.chroma,store,960));}}
   /// <summary>
-  /// <summary>
   /// Every Photoman timer tick runs one import pass (ImportPhotomanAsync), which skips a tick while
   /// the previous pass is still importing.
   /// </summary>
