@@ -24,8 +24,8 @@ public class GalleryShareBackupTests
     {
         var store = Studio.StoreWithEvent("Garden Party");
         var other = new BoothEvent { title = "Office Party" }; store.State.events.Add(other); store.Save();
-        for (int i = 0; i < 25; i++) store.SaveCapture(Picture(60, 40, Color.Teal, ImageFormat.Png), store.Selected.id, "photo", "png");
-        var latest = store.SaveCapture(Picture(60, 40, Color.Teal, ImageFormat.Png), other.id, "photo", "png");
+        for (int i = 0; i < 25; i++) store.SaveCapture(Studio.Picture(60, 40, Color.Teal, ImageFormat.Png), store.Selected.id, "photo", "png");
+        var latest = store.SaveCapture(Studio.Picture(60, 40, Color.Teal, ImageFormat.Png), other.id, "photo", "png");
         latest.createdAt += 60000; store.Save();
         Studio.Run(store, Studio.ActiveLicense(store), async form =>
         {
@@ -48,7 +48,7 @@ public class GalleryShareBackupTests
     public void PrintPhotoSendsOnePageToThePdfPrinterAndRemembersPrinterAndPaper()
     {
         var store = Studio.StoreWithEvent();
-        var record = store.SaveCapture(Picture(1800, 1200, Color.SteelBlue, ImageFormat.Png), store.Selected.id, "photo", "png");
+        var record = store.SaveCapture(Studio.Picture(1800, 1200, Color.SteelBlue, ImageFormat.Png), store.Selected.id, "photo", "png");
         var before = Pdfs();
         Studio.Run(store, Studio.ActiveLicense(store), async form =>
         {
@@ -68,7 +68,7 @@ public class GalleryShareBackupTests
     {
         var store = Studio.StoreWithEvent();
         // 2480 x 1754 px at 300 dpi is A5 landscape.
-        var photo = store.SaveCapture(Picture(2480, 1754, Color.Olive, ImageFormat.Png), store.Selected.id, "photo", "png");
+        var photo = store.SaveCapture(Studio.Picture(2480, 1754, Color.Olive, ImageFormat.Png), store.Selected.id, "photo", "png");
         var executive = new PrinterSettings { PrinterName = "PDF" }.PaperSizes.Cast<PaperSize>().Single(p => p.PaperName == "Executive");
         Studio.Run(store, Studio.ActiveLicense(store), async form =>
         {
@@ -93,8 +93,8 @@ public class GalleryShareBackupTests
     public void FlipbookExportWritesFramesTwelveSheetsAndInstructions()
     {
         var store = Studio.StoreWithEvent("Flip Night");
-        var frame = Picture(900, 600, Color.Crimson, ImageFormat.Jpeg);
-        var record = store.SaveCapture(Picture(480, 320, Color.Crimson, ImageFormat.Gif), store.Selected.id, "flipbook", "gif", Flipbook.Bundle(Enumerable.Repeat(frame, 48).ToList(), store.Selected));
+        var frame = Studio.Picture(900, 600, Color.Crimson, ImageFormat.Jpeg);
+        var record = store.SaveCapture(Studio.Picture(480, 320, Color.Crimson, ImageFormat.Gif), store.Selected.id, "flipbook", "gif", Flipbook.Bundle(Enumerable.Repeat(frame, 48).ToList(), store.Selected));
         var bundle = store.Resolve(record.bundleFile); var kit = Path.Combine(Studio.TempDir(), "kit.zip");
         Flipbook.Export(bundle, kit);
         using (var zip = ZipFile.OpenRead(kit))
@@ -113,7 +113,7 @@ public class GalleryShareBackupTests
     public void PrintFlipbookSendsTwelveSheetsToThePdfPrinter()
     {
         var store = Studio.StoreWithEvent("Flip Night");
-        var record = store.SaveCapture(Picture(480, 320, Color.Crimson, ImageFormat.Gif), store.Selected.id, "flipbook", "gif", Flipbook.Bundle(Enumerable.Repeat(Picture(900, 600, Color.Crimson, ImageFormat.Jpeg), 48).ToList(), store.Selected));
+        var record = store.SaveCapture(Studio.Picture(480, 320, Color.Crimson, ImageFormat.Gif), store.Selected.id, "flipbook", "gif", Flipbook.Bundle(Enumerable.Repeat(Studio.Picture(900, 600, Color.Crimson, ImageFormat.Jpeg), 48).ToList(), store.Selected));
         var before = Pdfs();
         Studio.Run(store, Studio.ActiveLicense(store), async form =>
         {
@@ -130,7 +130,7 @@ public class GalleryShareBackupTests
     public void FlipbookManifestRejectsDamagedBundles()
     {
         var ev = new BoothEvent { title = "Flip" };
-        var good = Flipbook.Bundle(Enumerable.Repeat(Picture(900, 600, Color.Crimson, ImageFormat.Jpeg), 4).ToList(), ev);
+        var good = Flipbook.Bundle(Enumerable.Repeat(Studio.Picture(900, 600, Color.Crimson, ImageFormat.Jpeg), 4).ToList(), ev);
         string Refusal(Action<ZipArchive> damage) => Assert.Throws<InvalidDataException>(() => { using (var zip = new ZipArchive(new MemoryStream(Changed(good, damage)))) Flipbook.Manifest(zip); }).Message;
         Assert.Equal("Invalid flipbook archive.", Refusal(z => { for (int i = 0; i < 97; i++) z.CreateEntry("extra" + i); }));
         Assert.Equal("Invalid flipbook archive.", Refusal(z => z.CreateEntry("FRAMES/001.JPG")));
@@ -142,7 +142,7 @@ public class GalleryShareBackupTests
     [Fact]
     public void FlipbookLastSheetLeavesSpareCardsBlank()
     {
-        var bundle = Flipbook.Bundle(Enumerable.Repeat(Picture(900, 600, Color.Crimson, ImageFormat.Jpeg), 5).ToList(), new BoothEvent { title = "Flip" });
+        var bundle = Flipbook.Bundle(Enumerable.Repeat(Studio.Picture(900, 600, Color.Crimson, ImageFormat.Jpeg), 5).ToList(), new BoothEvent { title = "Flip" });
         using (var zip = new ZipArchive(new MemoryStream(bundle)))
         {
             var manifest = Flipbook.Manifest(zip);
@@ -181,7 +181,7 @@ public class GalleryShareBackupTests
     {
         var store = Studio.StoreWithEvent();
         store.Auth.cloudToken = Token; store.SaveAuth();
-        var record = store.SaveCapture(Picture(300, 200, Color.Orange, ImageFormat.Png), store.Selected.id, "photo", "png");
+        var record = store.SaveCapture(Studio.Picture(300, 200, Color.Orange, ImageFormat.Png), store.Selected.id, "photo", "png");
         string link = null;
         Studio.Run(store, Studio.ActiveLicense(store), async form =>
         {
@@ -202,7 +202,7 @@ public class GalleryShareBackupTests
         var store = Studio.StoreWithEvent();
         store.Auth.cloudToken = "wrong-" + Token; store.SaveAuth();
         var video = store.SaveCapture(new byte[] { 1, 2, 3 }, store.Selected.id, "video", "avi");
-        var photo = store.SaveCapture(Picture(300, 200, Color.Orange, ImageFormat.Png), store.Selected.id, "photo", "png");
+        var photo = store.SaveCapture(Studio.Picture(300, 200, Color.Orange, ImageFormat.Png), store.Selected.id, "photo", "png");
         var uploads = Directory.GetFiles(Uploads).Length;
         Studio.Run(store, Studio.ActiveLicense(store), async form =>
         {
@@ -223,9 +223,9 @@ public class GalleryShareBackupTests
     public void BackupRestoresEventsCapturesAndFilesIntoANewStudioOnce()
     {
         var store = Studio.StoreWithEvent("Gala");
-        var photo = store.SaveCapture(Picture(300, 200, Color.Orange, ImageFormat.Png), store.Selected.id, "photo", "png");
-        var flip = store.SaveCapture(Picture(480, 320, Color.Crimson, ImageFormat.Gif), store.Selected.id, "flipbook", "gif", Flipbook.Bundle(Enumerable.Repeat(Picture(900, 600, Color.Crimson, ImageFormat.Jpeg), 4).ToList(), store.Selected));
-        var art = Path.Combine(Studio.TempDir(), "art.png"); File.WriteAllBytes(art, Picture(600, 1800, Color.Ivory, ImageFormat.Png));
+        var photo = store.SaveCapture(Studio.Picture(300, 200, Color.Orange, ImageFormat.Png), store.Selected.id, "photo", "png");
+        var flip = store.SaveCapture(Studio.Picture(480, 320, Color.Crimson, ImageFormat.Gif), store.Selected.id, "flipbook", "gif", Flipbook.Bundle(Enumerable.Repeat(Studio.Picture(900, 600, Color.Crimson, ImageFormat.Jpeg), 4).ToList(), store.Selected));
+        var art = Path.Combine(Studio.TempDir(), "art.png"); File.WriteAllBytes(art, Studio.Picture(600, 1800, Color.Ivory, ImageFormat.Png));
         store.Selected.design.templateFile = store.ImportTemplate(art); store.Selected.design.customTemplateEnabled = true; store.Save();
         var backup = Path.Combine(Studio.TempDir(), "studio.talvovex.zip");
         store.Backup(backup);
@@ -262,7 +262,7 @@ public class GalleryShareBackupTests
     {
         var store = Studio.StoreWithEvent();
         store.Auth.key = Studio.Key; store.SaveAuth(); var installation = store.Auth.installationId;
-        var photo = Picture(300, 200, Color.Orange, ImageFormat.Jpeg);
+        var photo = Studio.Picture(300, 200, Color.Orange, ImageFormat.Jpeg);
         var source = Export(e => e.installationId = "SB-" + Guid.NewGuid().ToString().ToUpperInvariant(), photo);
         Assert.Equal(1, store.ImportBrowser(source, false));
         var reopened = new NativeStore(store.Root);
@@ -277,7 +277,7 @@ public class GalleryShareBackupTests
     [Fact]
     public void BrowserImportRefusesWrongVersionAndInvalidActivationWritingNothing()
     {
-        var photo = Picture(300, 200, Color.Orange, ImageFormat.Jpeg);
+        var photo = Studio.Picture(300, 200, Color.Orange, ImageFormat.Jpeg);
         var store = new NativeStore(Studio.TempDir());
         var installation = store.Auth.installationId;
         Assert.Equal("Choose the export from TalvoVex's browser migration tool.", Assert.Throws<InvalidDataException>(() => store.ImportBrowser(Export(e => e.version = 2, photo), false)).Message);
@@ -336,23 +336,12 @@ public class GalleryShareBackupTests
 
     static bool HasLabel(Control root, string text) => Studio.All(root).OfType<Label>().Any(l => l.Text == text);
 
-    static byte[] Picture(int width, int height, Color color, ImageFormat format)
-    {
-        using (var bitmap = new Bitmap(width, height))
-        using (var g = Graphics.FromImage(bitmap))
-        using (var stream = new MemoryStream())
-        {
-            g.Clear(color); g.FillEllipse(Brushes.Gold, width / 4, height / 4, width / 2, height / 2);
-            bitmap.Save(stream, format); return stream.ToArray();
-        }
-    }
-
     static string Export(Action<BrowserExport> change, byte[] photo)
     {
         var ev = new BoothEvent { title = "Browser Event" }; ev.design.customTemplateEnabled = true;
         var export = new BrowserExport { format = "talvovex-native-import", version = 1, events = new List<BoothEvent> { ev },
             media = new List<BrowserMedia> { new BrowserMedia { id = "media1", eventId = ev.id, type = "photo", ext = "jpg", createdAt = 1, data = "data:image/jpeg;base64," + Convert.ToBase64String(photo) } },
-            layouts = new List<BrowserLayout> { new BrowserLayout { eventId = ev.id, data = "data:image/jpeg;base64," + Convert.ToBase64String(Picture(600, 1800, Color.Ivory, ImageFormat.Jpeg)) } } };
+            layouts = new List<BrowserLayout> { new BrowserLayout { eventId = ev.id, data = "data:image/jpeg;base64," + Convert.ToBase64String(Studio.Picture(600, 1800, Color.Ivory, ImageFormat.Jpeg)) } } };
         change(export);
         var file = Path.Combine(Studio.TempDir(), "export.talvovex.json"); File.WriteAllText(file, NativeStore.Json().Serialize(export)); return file;
     }

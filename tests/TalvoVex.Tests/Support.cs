@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -72,14 +74,6 @@ static class Studio
         return marshal;
     });
 
-    /// <summary>Runs an action on the UI thread and waits for it.</summary>
-    internal static void OnUi(Action action)
-    {
-        Exception failure = null;
-        ui.Value.Invoke((Action)(() => { try { action(); } catch (Exception error) { failure = error; } }));
-        if (failure != null) throw new Exception(failure.Message, failure);
-    }
-
     /// <summary>
     /// Opens a StudioForm on the UI thread as Program does, runs the body once the window is shown
     /// and closes it afterwards as a person would. Exceptions from the body are rethrown.
@@ -102,6 +96,18 @@ static class Studio
         }));
         if (!done.WaitOne(TimeSpan.FromSeconds(timeoutSeconds))) throw new TimeoutException("The studio window did not close.");
         if (failure != null) throw new Exception(failure.Message, failure);
+    }
+
+    /// <summary>An image file of one colour, as a camera or a guest would hand it in.</summary>
+    internal static byte[] Picture(int width, int height, Color color, ImageFormat format)
+    {
+        using (var image = new Bitmap(width, height))
+        using (var stream = new MemoryStream())
+        {
+            using (var g = Graphics.FromImage(image)) g.Clear(color);
+            image.Save(stream, format);
+            return stream.ToArray();
+        }
     }
 
     internal static IEnumerable<Control> All(Control root)

@@ -73,7 +73,7 @@ public class TetheredAndPhotomanTests
     public void FolderSourceTakesOnlyPhotosWrittenAfterItStarted()
     {
         var folder = Studio.TempDir();
-        File.WriteAllBytes(Path.Combine(folder, "old.jpg"), Photo(320, 240, Color.Red, ImageFormat.Jpeg));
+        File.WriteAllBytes(Path.Combine(folder, "old.jpg"), Studio.Picture(320, 240, Color.Red, ImageFormat.Jpeg));
         var store = Studio.StoreWithEvent();
         store.State.source = "folder"; store.State.watchFolder = folder; store.Save();
         Studio.Run(store, Studio.ActiveLicense(store), async form =>
@@ -82,7 +82,7 @@ public class TetheredAndPhotomanTests
             Studio.Button(form, "Enable camera").PerformClick();
             await Task.Delay(800);
             Assert.False(Studio.Field<bool>(form, "hardwareTested"));
-            File.WriteAllBytes(Path.Combine(folder, "test.png"), Photo(640, 480, Color.Blue, ImageFormat.Png));
+            File.WriteAllBytes(Path.Combine(folder, "test.png"), Studio.Picture(640, 480, Color.Blue, ImageFormat.Png));
             await Studio.Until(() => Studio.Field<bool>(form, "hardwareTested") || Notice(form) != "");
             Assert.Equal("", Notice(form));
             Assert.Equal(new Size(640, 480), Studio.Field<Bitmap>(Studio.Field<PreviewSurface>(form, "preview"), "image").Size);
@@ -90,7 +90,7 @@ public class TetheredAndPhotomanTests
             Studio.Button(form, "Start capture").PerformClick();
             await Task.Delay(2500);
             Assert.Empty(store.State.captures);
-            File.WriteAllBytes(Path.Combine(folder, "shot.jpg"), Photo(800, 600, Color.Green, ImageFormat.Jpeg));
+            File.WriteAllBytes(Path.Combine(folder, "shot.jpg"), Studio.Picture(800, 600, Color.Green, ImageFormat.Jpeg));
             await Studio.Field<Task>(form, "captureTask");
             Assert.Single(store.State.captures);
         });
@@ -103,7 +103,7 @@ public class TetheredAndPhotomanTests
         Assert.Equal("Choose an existing photo folder first.", Assert.Throws<InvalidOperationException>(() => missing.Capture("folder", null, true)).Message);
 
         var folder = Studio.TempDir();
-        File.WriteAllBytes(Path.Combine(folder, "old.jpg"), Photo(320, 240, Color.Red, ImageFormat.Jpeg));
+        File.WriteAllBytes(Path.Combine(folder, "old.jpg"), Studio.Picture(320, 240, Color.Red, ImageFormat.Jpeg));
         var hardware = new CameraHardware(new DccTransport(), Studio.TempDir(), folder, 1500);
         var capture = Task.Run(() => hardware.Capture("folder", null, false));
         await Task.Delay(300);
@@ -131,7 +131,7 @@ public class TetheredAndPhotomanTests
     public void PhotomanImportsNewSettledPhotosOnceWithOrWithoutTheLayoutUntilStopped()
     {
         var folder = Studio.TempDir();
-        File.WriteAllBytes(Path.Combine(folder, "old.jpg"), Photo(320, 240, Color.Red, ImageFormat.Jpeg));
+        File.WriteAllBytes(Path.Combine(folder, "old.jpg"), Studio.Picture(320, 240, Color.Red, ImageFormat.Jpeg));
         var store = Studio.StoreWithEvent();
         store.State.photomanFolder = Directory.CreateDirectory(Path.Combine(store.Root, "Transfer")).FullName; store.Save();
         Studio.Run(store, Studio.ActiveLicense(store), async form =>
@@ -145,7 +145,7 @@ public class TetheredAndPhotomanTests
             store.State.photomanFolder = folder;
             start.PerformClick();
             await Studio.Until(() => Studio.Field<PhotomanInbox>(form, "photomanInbox") != null);
-            var photo = Photo(300, 200, Color.Blue, ImageFormat.Png);
+            var photo = Studio.Picture(300, 200, Color.Blue, ImageFormat.Png);
             var written = Stopwatch.StartNew();
             File.WriteAllBytes(Path.Combine(folder, "a.png"), photo);
             await Studio.Until(() => store.State.captures.Count == 1);
@@ -154,14 +154,14 @@ public class TetheredAndPhotomanTests
             await Studio.Until(() => Studio.Field<int>(form, "photomanSkipped") == 1);
 
             Studio.Button(form, "Stop receiving").PerformClick();
-            File.WriteAllBytes(Path.Combine(folder, "b.png"), Photo(300, 200, Color.Yellow, ImageFormat.Png));
+            File.WriteAllBytes(Path.Combine(folder, "b.png"), Studio.Picture(300, 200, Color.Yellow, ImageFormat.Png));
             await Task.Delay(2000);
             Assert.Single(store.State.captures);
 
             Studio.All(form).OfType<CheckBox>().Single(c => c.Text == "Use event print layout").Checked = true;
             start.PerformClick();
             await Studio.Until(() => Studio.Field<PhotomanInbox>(form, "photomanInbox") != null);
-            File.WriteAllBytes(Path.Combine(folder, "c.png"), Photo(300, 200, Color.Green, ImageFormat.Png));
+            File.WriteAllBytes(Path.Combine(folder, "c.png"), Studio.Picture(300, 200, Color.Green, ImageFormat.Png));
             await Studio.Until(() => store.State.captures.Count == 2);
             await Task.Delay(1500);
         });
@@ -231,16 +231,5 @@ public class TetheredAndPhotomanTests
     {
         var notice = Studio.Field<WorkflowNotice>(form, "workflowNotice");
         return notice.Visible ? Studio.All(notice).OfType<Label>().Single(l => l.AccessibleName == "Workspace message").Text : "";
-    }
-
-    static byte[] Photo(int width, int height, Color color, ImageFormat format)
-    {
-        using (var image = new Bitmap(width, height))
-        using (var stream = new MemoryStream())
-        {
-            using (var g = Graphics.FromImage(image)) g.Clear(color);
-            image.Save(stream, format);
-            return stream.ToArray();
-        }
     }
 }
