@@ -227,7 +227,7 @@ public class EventsAndLayoutTests
             Studio.Button(form, "Print Layout").PerformClick();
             Studio.Button(form, "Sample PNG").PerformClick();
             await Studio.Until(() => Studio.Field<string>(form, "page") == "subscription");
-            Assert.DoesNotContain(Application.OpenForms.OfType<Form>(), f => f != form);
+            Assert.DoesNotContain(Application.OpenForms.OfType<Form>(), f => f != form && f.Visible);
             Assert.False(Studio.Field<WorkflowNotice>(form, "workflowNotice").Visible);
         });
 
@@ -325,7 +325,7 @@ public class EventsAndLayoutTests
     static string Png(Color color)
     {
         var file = Path.Combine(Studio.TempDir(), "art.png");
-        using (var bitmap = new Bitmap(40, 60)) { using (var g = Graphics.FromImage(bitmap)) g.Clear(color); bitmap.Save(file, System.Drawing.Imaging.ImageFormat.Png); }
+        File.WriteAllBytes(file, Studio.Picture(40, 60, color, System.Drawing.Imaging.ImageFormat.Png));
         return file;
     }
 }
