@@ -53,7 +53,7 @@ namespace TalvoVex.Native
             Panel captureBar = new Panel { Dock=DockStyle.Bottom, Height=82, Padding=new Padding(0,17,0,8) };
             // Only one capture session can run at a time. A second press is ignored until the
             // current task has completed.
-            startCaptureButton = IconButton("Start capture", "camera", delegate { if (captureTask == null || captureTask.IsCompleted) captureTask = BeginCaptureAsync(); }, true); startCaptureButton.AutoSize = false; startCaptureButton.Size = new Size(190, 47); startCaptureButton.Tag="capture-setting";
+            startCaptureButton = IconButton("Start capture", "camera", delegate { if (captureTask == null || captureTask.IsCompleted) captureTask = RunSafely(BeginCaptureAsync); }, true); startCaptureButton.AutoSize = false; startCaptureButton.Size = new Size(190, 47); startCaptureButton.Tag="capture-setting";
             // Cancel signals both the session token and the hardware, so a capture blocked inside
             // the device also stops.
             cancelCaptureButton = IconButton("Cancel", "back", delegate { if (cancellation != null) cancellation.Cancel(); hardware.Cancel(); }, false); cancelCaptureButton.AutoSize = false; cancelCaptureButton.Size = new Size(98, 42); cancelCaptureButton.Visible = false;

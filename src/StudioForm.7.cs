@@ -142,8 +142,9 @@ namespace TalvoVex.Native {
                 }
             }
             catch(OperationCanceledException) {
-                // Cancellation is handled here, but other exceptions pass through after finally
-                // has reset the UI, and record stays null so no review is shown.
+                // Cancellation is handled here. Other exceptions pass through after finally has
+                // reset the UI, to the callers' RunSafely, which reports them; record stays null
+                // so no review is shown.
                 status.Text = "Capture cancelled. Previously saved pictures are safe.";
             }
             finally {

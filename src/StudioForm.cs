@@ -115,7 +115,7 @@ namespace TalvoVex.Native {
   /// Space starts a capture only when none is running. Escape cancels a running operation first,
   /// and only leaves full screen when nothing is busy.
   /// </summary>
-  protected override void OnKeyDown(KeyEventArgs e){base.OnKeyDown(e);if(e.KeyCode==Keys.Space&&page=="booth"&&!FocusConsumesSpace()){if(captureTask==null||captureTask.IsCompleted)captureTask=BeginCaptureAsync();e.Handled=true;e.SuppressKeyPress=true;}if(e.KeyCode==Keys.Escape){if(busy&&cancellation!=null){cancellation.Cancel();hardware.Cancel();}else if(FormBorderStyle==FormBorderStyle.None){FormBorderStyle=FormBorderStyle.Sizable;WindowState=FormWindowState.Normal;}}}
+  protected override void OnKeyDown(KeyEventArgs e){base.OnKeyDown(e);if(e.KeyCode==Keys.Space&&page=="booth"&&!FocusConsumesSpace()){if(captureTask==null||captureTask.IsCompleted)captureTask=RunSafely(BeginCaptureAsync);e.Handled=true;e.SuppressKeyPress=true;}if(e.KeyCode==Keys.Escape){if(busy&&cancellation!=null){cancellation.Cancel();hardware.Cancel();}else if(FormBorderStyle==FormBorderStyle.None){FormBorderStyle=FormBorderStyle.Sizable;WindowState=FormWindowState.Normal;}}}
 
   /// <summary>
   /// The input is a data URL, and only the text after the first comma is decoded. The longer side

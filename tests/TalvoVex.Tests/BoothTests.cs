@@ -270,6 +270,22 @@ public class BoothTests
     }
 
     [Fact]
+    public void ACaptureThatFailsShowsItsError()
+    {
+        var store = BoothStore();
+        Studio.Run(store, Studio.ActiveLicense(store), async form =>
+        {
+            Studio.Button(form, "Open Booth").PerformClick();
+            Studio.Call<object>(form, "OnKeyDown", new KeyEventArgs(Keys.Space));
+            await Studio.Field<Task>(form, "captureTask");
+            var notice = Studio.Field<WorkflowNotice>(form, "workflowNotice");
+            Assert.True(notice.Visible);
+            Assert.Equal("No fresh camera image. Enable the camera and check its connection.", Studio.All(notice).OfType<Label>().Single(l => l.AccessibleName == "Workspace message").Text);
+            Assert.Empty(store.State.captures);
+        });
+    }
+
+    [Fact]
     public void ChromaKeyFollowsToleranceSoftnessAndBlackKeyAndReloadsOnlyAChangedBackground()
     {
         var store = new NativeStore(Studio.TempDir());
