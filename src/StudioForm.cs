@@ -46,10 +46,10 @@ namespace TalvoVex.Native {
   byte[] SavePhotomanPainting(Bitmap canvas,string eventId,bool useLayout,string fingerprint){using(canvas)return Composer.Png(canvas);}
   /// <summary>
   /// The preview timer tick: the newest webcam frame, chroma keyed at preview size, goes to the
-  /// booth's preview surface, which owns it from then on. The first live frame after connecting
-  /// clears the "Enable your camera" prompt and marks the booth ready.
+  /// booth's preview surface, which owns it from then on, also while a capture runs. The first
+  /// live frame after connecting clears the "Enable your camera" prompt and marks the booth ready.
   /// </summary>
-  void Preview(object sender,EventArgs e){if(page!="booth"||busy||preview==null||preview.IsDisposed||store.Selected==null)return;using(var frame=webcam.Preview()){if(frame==null)return;if(cameraPowerButton!=null&&cameraPowerButton.Text=="Enable camera"){preview.Overlay="";RefreshBoothReadiness();}preview.SetFrame(chromaPreview.Apply(frame,store.Selected.chroma,store,960));}}
+  void Preview(object sender,EventArgs e){if(page!="booth"||preview==null||preview.IsDisposed||store.Selected==null)return;using(var frame=webcam.Preview()){if(frame==null)return;if(cameraPowerButton!=null&&cameraPowerButton.Text=="Enable camera"){preview.Overlay="";preview.SmallText=store.Selected.title;RefreshBoothReadiness();}preview.SetFrame(chromaPreview.Apply(frame,store.Selected.chroma,store,960));}}
   /// <summary>
   /// Every Photoman timer tick runs one import pass (ImportPhotomanAsync), which skips a tick while
   /// the previous pass is still importing.
