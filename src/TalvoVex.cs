@@ -35,10 +35,10 @@ namespace TalvoVex.Native
             NativeStore.ValidateImage(bytes, 10000000);
             using (MemoryStream stream = new MemoryStream(bytes))
             using (Image source = Image.FromStream(stream)) {
-                try {
-                    // 0x0112 is the EXIF orientation tag. GetPropertyItem throws ArgumentException
-                    // when the tag is absent, which the empty catch treats as "no rotation
-                    // needed".
+                // 0x0112 is the EXIF orientation tag; an image without it needs no rotation. The
+                // id list is checked first because GetPropertyItem throws for an absent tag
+                // (ArgumentException on .NET Framework, a plain Exception under Mono).
+                if (Array.IndexOf(source.PropertyIdList, 0x0112) >= 0) try {
                     PropertyItem item = source.GetPropertyItem(0x0112);
                     int orientation = BitConverter.ToUInt16(item.Value, 0);
                     // The table is indexed by the EXIF value 1..8. Slot 0 is only padding so the

@@ -286,6 +286,14 @@ public class BoothTests
     }
 
     [Fact]
+    public void PhotosWithoutAnOrientationTagLoadUnrotated()
+    {
+        foreach (var format in new[] { ImageFormat.Png, ImageFormat.Jpeg })
+            using (var photo = PhotoImages.Load(Studio.Picture(320, 240, Color.Blue, format)))
+                Assert.Equal(new Size(320, 240), photo.Size);
+    }
+
+    [Fact]
     public void ChromaKeyFollowsToleranceSoftnessAndBlackKeyAndReloadsOnlyAChangedBackground()
     {
         var store = new NativeStore(Studio.TempDir());
