@@ -88,17 +88,17 @@ namespace TalvoVex.Native
             var choiceButtons=new LayoutChoice[3]; var layouts=new[]{"strip","grid","classic"};
             for (int i=0;i<3;i++) { int local=i;
                 choiceButtons[i]=new LayoutChoice(layouts[i]){ Dock=DockStyle.Fill, Selected=Value.layout==layouts[i], Margin=new Padding(0,0,i<2?7:0,0)};
-                choiceButtons[i].Click += delegate { Value.layout=layouts[local]; foreach(var button in choiceButtons){ button.Selected=button.LayoutName==Value.layout; button.Invalidate(); } RefreshFrames(); };
+                choiceButtons[i].Click += delegate { Value.layout=layouts[local]; foreach(var button in choiceButtons){ button.Selected=button.LayoutName==Value.layout; button.Invalidate(); } RefreshFrames(); MarkChanged(); };
                 choices.Controls.Add(choiceButtons[i],i,0);
             }
             layoutSection.Controls.Add(choices);
-            var orientation=Ui.Choices("Portrait","Landscape"); orientation.SelectedIndex=Value.design.orientation=="landscape"?1:0; orientation.SelectedIndexChanged += delegate { Value.design.orientation=orientation.SelectedIndex==1?"landscape":"portrait"; RefreshFrames(); };
+            var orientation=Ui.Choices("Portrait","Landscape"); orientation.SelectedIndex=Value.design.orientation=="landscape"?1:0; orientation.SelectedIndexChanged += delegate { Value.design.orientation=orientation.SelectedIndex==1?"landscape":"portrait"; RefreshFrames(); MarkChanged(); };
             var rotate = Ui.Button("Rotate", delegate { orientation.SelectedIndex = 1 - orientation.SelectedIndex; }, false);
             layoutSection.Controls.Add(Pair(Field("Paper orientation", orientation), Field("", rotate), 72));
             var arrangement = Section(column, "02", "Photo arrangement", 172);
             // SelectedIndex is set straight from Value.shots, so a stored value outside 1–4 would
             // throw here.
-            var shots=Ui.Choices("1 photo","2 photos","3 photos","4 photos");shots.SelectedIndex=Value.shots-1;shots.SelectedIndexChanged+=delegate{Value.shots=shots.SelectedIndex+1;RefreshFrames();};
+            var shots=Ui.Choices("1 photo","2 photos","3 photos","4 photos");shots.SelectedIndex=Value.shots-1;shots.SelectedIndexChanged+=delegate{Value.shots=shots.SelectedIndex+1;RefreshFrames();MarkChanged();};
             // The theme falls back to the first entry when the stored name is unknown. Picking a
             // theme also overwrites the background colour, replacing any custom background.
             var themes=Ui.Choices("Ivory","Noir","Rose","Ocean","Sage");string[] themeNames={"ivory","noir","rose","ocean","sage"};themes.SelectedIndex=Math.Max(0,Array.IndexOf(themeNames,Value.theme));themes.SelectedIndexChanged+=delegate{Value.theme=themeNames[themes.SelectedIndex];Value.design.background=new[]{"#f4ece2","#1b1b1b","#f3dedf","#dae9ed","#e3e9dc"}[themes.SelectedIndex];MarkChanged();};

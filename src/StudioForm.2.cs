@@ -242,7 +242,7 @@ namespace TalvoVex.Native
             var menu = new ContextMenuStrip { BackColor = Ui.Panel, ForeColor = Ui.Ink, ShowImageMargin = false };
             menu.Items.Add("Export event settings", null, (s, ev) => Try(ExportEventSettings));
             menu.Items.Add("Import settings", null, (s, ev) => Try(ImportEventSettings));
-            menu.Items.Add("Import & backup", null, (s, ev) => Navigate("storage"));
+            menu.Items.Add("Import && backup", null, (s, ev) => Navigate("storage"));
             menu.Items.Add("Workspace overview", null, (s, ev) => Navigate("overview"));
             menu.Closed += (s, ev) => menu.Dispose();
             menu.Show(anchor, new Point(0, anchor.Height));
