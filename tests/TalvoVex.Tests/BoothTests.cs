@@ -278,9 +278,7 @@ public class BoothTests
             Studio.Button(form, "Open Booth").PerformClick();
             Studio.Call<object>(form, "OnKeyDown", new KeyEventArgs(Keys.Space));
             await Studio.Field<Task>(form, "captureTask");
-            var notice = Studio.Field<WorkflowNotice>(form, "workflowNotice");
-            Assert.True(notice.Visible);
-            Assert.Equal("No fresh camera image. Enable the camera and check its connection.", Studio.All(notice).OfType<Label>().Single(l => l.AccessibleName == "Workspace message").Text);
+            Assert.Equal("No fresh camera image. Enable the camera and check its connection.", Studio.Notice(form));
             Assert.Empty(store.State.captures);
         });
     }

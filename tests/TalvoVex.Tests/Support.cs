@@ -115,6 +115,13 @@ static class Studio
         foreach (Control child in root.Controls) { yield return child; foreach (var nested in All(child)) yield return nested; }
     }
 
+    /// <summary>The workspace notice's message, or "" while it is hidden.</summary>
+    internal static string Notice(StudioForm form)
+    {
+        var notice = Field<WorkflowNotice>(form, "workflowNotice");
+        return notice.Visible ? All(notice).OfType<Label>().Single(l => l.AccessibleName == "Workspace message").Text : "";
+    }
+
     internal static Button Button(Control root, string text) => All(root).OfType<Button>().First(b => b.Text == text && b.Visible);
 
     internal static T Call<T>(object target, string name, params object[] args) =>

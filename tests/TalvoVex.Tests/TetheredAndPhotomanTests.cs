@@ -39,8 +39,8 @@ public class TetheredAndPhotomanTests
             Assert.Empty(store.State.captures);
 
             Studio.Button(form, "Enable camera").PerformClick();
-            await Studio.Until(() => Studio.Field<bool>(form, "hardwareTested") || Notice(form) != "", 60);
-            Assert.Equal("", Notice(form));
+            await Studio.Until(() => Studio.Field<bool>(form, "hardwareTested") || Studio.Notice(form) != "", 60);
+            Assert.Equal("", Studio.Notice(form));
             Studio.Button(form, "Start capture").PerformClick();
             await Studio.Field<Task>(form, "captureTask");
         });
@@ -83,8 +83,8 @@ public class TetheredAndPhotomanTests
             await Task.Delay(800);
             Assert.False(Studio.Field<bool>(form, "hardwareTested"));
             File.WriteAllBytes(Path.Combine(folder, "test.png"), Studio.Picture(640, 480, Color.Blue, ImageFormat.Png));
-            await Studio.Until(() => Studio.Field<bool>(form, "hardwareTested") || Notice(form) != "");
-            Assert.Equal("", Notice(form));
+            await Studio.Until(() => Studio.Field<bool>(form, "hardwareTested") || Studio.Notice(form) != "");
+            Assert.Equal("", Studio.Notice(form));
             Assert.Equal(new Size(640, 480), Studio.Field<Bitmap>(Studio.Field<PreviewSurface>(form, "preview"), "image").Size);
 
             Studio.Button(form, "Start capture").PerformClick();
@@ -139,7 +139,7 @@ public class TetheredAndPhotomanTests
             Studio.Button(form, "Photoman").PerformClick();
             var start = Studio.Button(form, "2. Start receiving");
             start.PerformClick();
-            Assert.Equal("Choose the camera's transfer folder outside the TalvoVex studio folder to avoid importing your own outputs.", Notice(form));
+            Assert.Equal("Choose the camera's transfer folder outside the TalvoVex studio folder to avoid importing your own outputs.", Studio.Notice(form));
             Assert.Null(Studio.Field<PhotomanInbox>(form, "photomanInbox"));
 
             store.State.photomanFolder = folder;
@@ -225,11 +225,5 @@ public class TetheredAndPhotomanTests
     {
         var driver = new DccTransport();
         return new[] { "session.folder", "session.filenametemplate", "session.useoriginalfilename" }.Select(k => Convert.ToString(driver.Command("get " + k, 4000))).ToArray();
-    }
-
-    static string Notice(StudioForm form)
-    {
-        var notice = Studio.Field<WorkflowNotice>(form, "workflowNotice");
-        return notice.Visible ? Studio.All(notice).OfType<Label>().Single(l => l.AccessibleName == "Workspace message").Text : "";
     }
 }
