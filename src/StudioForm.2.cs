@@ -19,9 +19,11 @@ namespace TalvoVex.Native
             using (var doc = new PrintDocument())
             {
                 doc.DocumentName = "TalvoVex photo";
-                if (!string.IsNullOrEmpty(store.State.printer)) doc.PrinterSettings.PrinterName = store.State.printer;
-                // Checked after the saved printer name is applied, so a printer that has been
-                // removed since the last save surfaces here as an error and no dialog opens.
+                // The saved printer is applied only while it is still installed; one removed since
+                // leaves the default printer selected, and page setup then stores the printer in
+                // use in place of the stale name. With no printer at all this stops with an error
+                // before any dialog opens.
+                if (!string.IsNullOrEmpty(store.State.printer) && PrinterSettings.InstalledPrinters.Cast<string>().Contains(store.State.printer)) doc.PrinterSettings.PrinterName = store.State.printer;
                 if (!doc.PrinterSettings.IsValid) throw new InvalidOperationException("No Windows printer is available. Install your printer, then try again.");
                 doc.DefaultPageSettings.Landscape = image.Width > image.Height;
                 doc.DefaultPageSettings.Margins = new Margins(10, 10, 10, 10);

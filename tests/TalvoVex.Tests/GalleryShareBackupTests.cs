@@ -49,6 +49,8 @@ public class GalleryShareBackupTests
     {
         var store = Studio.StoreWithEvent();
         var record = store.SaveCapture(Studio.Picture(1800, 1200, Color.SteelBlue, ImageFormat.Png), store.Selected.id, "photo", "png");
+        // A printer saved earlier and removed since gives way to the default printer.
+        store.State.printer = "Removed printer"; store.Save();
         var before = Pdfs();
         Studio.Run(store, Studio.ActiveLicense(store), async form =>
         {
