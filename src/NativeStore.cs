@@ -32,7 +32,11 @@ public sealed class NativeStore{
   /// disk.
   /// </summary>
   public CaptureRecord SaveCapture(byte[] bytes,string eventId,string type,string extension,byte[] bundle=null,string fingerprint=""){if(!State.events.Any(e=>e.id==eventId))throw new InvalidDataException("Create an event first.");if(!new[]{"png","jpg","gif","avi"}.Contains(extension))throw new InvalidDataException("Unsupported capture format.");CaptureRecord c=new CaptureRecord{eventId=eventId,type=type,ext=extension,sourceFingerprint=fingerprint};c.file="Photos/"+c.id+"."+extension;AtomicWrite(Resolve(c.file),bytes);if(bundle!=null){c.bundleFile="Photos/"+c.id+".flipbook.zip";AtomicWrite(Resolve(c.bundleFile),bundle);}State.captures.Add(c);try{Save();}catch{State.captures.Remove(c);throw;}return c;}
-  public string ImportTemplate(string source){byte[] b=File.ReadAllBytes(source);ValidateImage(b,10000000);string rel="Templates/"+Guid.NewGuid().ToString("N")+Path.GetExtension(source).ToLowerInvariant();AtomicWrite(Resolve(rel),b);return rel;}
+  /// <summary>
+  /// Keeps the file's own bytes when its extension passes SafeTemplatePath. Any other image that
+  /// decodes (BMP, GIF, TIFF) is re-encoded to PNG, so backups and studio.json accept its path.
+  /// </summary>
+  public string ImportTemplate(string source){byte[] b=File.ReadAllBytes(source);ValidateImage(b,10000000);string rel="Templates/"+Guid.NewGuid().ToString("N")+Path.GetExtension(source).ToLowerInvariant();if(!SafeTemplatePath(rel)){rel=Path.ChangeExtension(rel,".png");using(MemoryStream ms=new MemoryStream(b))using(var img=Image.FromStream(ms))using(MemoryStream png=new MemoryStream()){img.Save(png,ImageFormat.Png);b=png.ToArray();}}AtomicWrite(Resolve(rel),b);return rel;}
   /// <summary>
   /// Checks the byte size before decoding and the pixel count after. The multiply is done in long
   /// so that large dimensions cannot overflow int.

@@ -228,7 +228,10 @@ public class GalleryShareBackupTests
         var photo = store.SaveCapture(Studio.Picture(300, 200, Color.Orange, ImageFormat.Png), store.Selected.id, "photo", "png");
         var flip = store.SaveCapture(Studio.Picture(480, 320, Color.Crimson, ImageFormat.Gif), store.Selected.id, "flipbook", "gif", Flipbook.Bundle(Enumerable.Repeat(Studio.Picture(900, 600, Color.Crimson, ImageFormat.Jpeg), 4).ToList(), store.Selected));
         var art = Path.Combine(Studio.TempDir(), "art.png"); File.WriteAllBytes(art, Studio.Picture(600, 1800, Color.Ivory, ImageFormat.Png));
-        store.Selected.design.templateFile = store.ImportTemplate(art); store.Selected.design.customTemplateEnabled = true; store.Save();
+        store.Selected.design.templateFile = store.ImportTemplate(art); store.Selected.design.customTemplateEnabled = true;
+        // A BMP backdrop is stored as PNG, a format the studio's paths accept.
+        var backdrop = Path.Combine(Studio.TempDir(), "backdrop.bmp"); File.WriteAllBytes(backdrop, Studio.Picture(64, 48, Color.Blue, ImageFormat.Bmp));
+        store.Selected.chroma.backgroundFile = store.ImportTemplate(backdrop); store.Save();
         var backup = Path.Combine(Studio.TempDir(), "studio.talvovex.zip");
         store.Backup(backup);
 
@@ -238,7 +241,7 @@ public class GalleryShareBackupTests
         var reopened = new NativeStore(restored.Root);
         Assert.Equal(new[] { "Gala" }, reopened.State.events.Select(e => e.title));
         Assert.Equal(new[] { photo.id, flip.id }, reopened.State.captures.Select(c => c.id));
-        foreach (var file in new[] { photo.file, flip.file, flip.bundleFile, store.Selected.design.templateFile })
+        foreach (var file in new[] { photo.file, flip.file, flip.bundleFile, store.Selected.design.templateFile, store.Selected.chroma.backgroundFile })
             Assert.Equal(File.ReadAllBytes(store.Resolve(file)), File.ReadAllBytes(reopened.Resolve(file)));
     }
 
