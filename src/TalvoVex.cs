@@ -205,6 +205,10 @@ namespace TalvoVex.Native
         internal static System.Reflection.Assembly Resolve(object sender, ResolveEventArgs args) {
             string name = new System.Reflection.AssemblyName(args.Name).Name;
             if (name != "FlashCap" && name != "FlashCap.Core") return null;
+            // The event fires again for each assembly that references this one, so a copy already
+            // loaded is handed back; a second copy would give the same types a second identity.
+            System.Reflection.Assembly loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name);
+            if (loaded != null) return loaded;
             using (Stream resource = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("TalvoVex." + name + ".dll")) {
                 if (resource == null) return null;
                 MemoryStream bytes = new MemoryStream();
