@@ -173,9 +173,10 @@ namespace TalvoVex.Native
         internal static void Open(string fileOrUrl) { Process.Start(new ProcessStartInfo(fileOrUrl) { UseShellExecute = true }); }
         internal static Image Logo()
         {
-            // Returns null when the resource is missing. The bitmap is built while the stream is
-            // still open, because GDI+ reads from it.
-            using (var stream = typeof(Ui).Assembly.GetManifestResourceStream("TalvoVex.logo.png")) return stream == null ? null : new Bitmap(stream);
+            // Returns null when the resource is missing. The decoded image is copied into a new
+            // Bitmap while the stream is still open, because GDI+ reads from a stream for the whole
+            // life of an image made from it.
+            using (var stream = typeof(Ui).Assembly.GetManifestResourceStream("TalvoVex.logo.png")) { if (stream == null) return null; using (var image = Image.FromStream(stream)) return new Bitmap(image); }
         }
     }
     internal sealed class PreviewSurface : Control
