@@ -68,7 +68,7 @@ internal sealed class CameraHardware {
         // Cameras no longer present lose their test verification. A failed scan clears every id
         // and every verification.
         verified.RemoveWhere(delegate(string id){return !present.Contains(id);});}catch(Exception x){verified.Clear();ids.Clear();error=x.Message;}
-        return new{driverRunning=false,driverInstalled=listed,driverPath=FindDriver()!=null,cameras=cameras,folder=folder,folderExists=!string.IsNullOrEmpty(folder)&&Directory.Exists(folder),supportHint=error??(cameras.Count==0?"No tethered camera detected. Connect a compatible camera in digiCamControl.":"Select a camera and test a capture."),downloadUrl="https://www.digicamcontrol.com/cameras"};
+        return new{driverRunning=listed,driverInstalled=listed,driverPath=FindDriver()!=null,cameras=cameras,folder=folder,folderExists=!string.IsNullOrEmpty(folder)&&Directory.Exists(folder),supportHint=error??(cameras.Count==0?"No tethered camera detected. Connect a compatible camera in digiCamControl.":"Select a camera and test a capture."),downloadUrl="https://www.digicamcontrol.com/cameras"};
         }finally{gate.Release();}
     }
     internal static string FindDriver(){foreach(string root in new[]{Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86)}){string p=Path.Combine(root,"digiCamControl","CameraControl.exe");if(File.Exists(p))return p;}return null;}
