@@ -211,4 +211,12 @@ internal sealed class EventTile : StudioCard
             PaintKit.Stroke(g, new RectangleF(0.5f, 0.5f, this.Width - 1, this.Height - 1), Color.FromArgb(128, 105, 38), 12, 1);
         }
     }
+
+    protected override void Dispose(bool disposing)
+    {
+        // The two action buttons share a font that this tile made; controls do not dispose the
+        // font they are given.
+        if (disposing) { this.start.Font.Dispose(); }
+        base.Dispose(disposing);
+    }
 }

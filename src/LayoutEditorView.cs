@@ -133,7 +133,7 @@ namespace TalvoVex.Native
             adjust.Controls.Add(Pair(x, y, 66)); adjust.Controls.Add(Pair(w, h, 66));
             // Removing the saved layout for the current frame key makes Composer fall back to its
             // default frames. RefreshFrames then reloads the sliders from those defaults.
-            adjust.Controls.Add(Pair(zoom, panX, 66)); adjust.Controls.Add(Pair(panY, Ui.Button("Reset frames", delegate { Value.design.frameLayouts.Remove(Composer.FrameKey(Value)); RefreshFrames(); }, false), 66));
+            adjust.Controls.Add(Pair(zoom, panX, 66)); adjust.Controls.Add(Pair(panY, Ui.Button("Reset frames", delegate { Value.design.frameLayouts.Remove(Composer.FrameKey(Value)); RefreshFrames(); MarkChanged(); }, false), 66));
             // Each position is clamped against the frame's current size, so the frame never leaves
             // the 0–100 sheet. For example, with w=40, X is limited to 0–60.
             x.ValueChanged = delegate (double v) { ChangeFrame(delegate(PhotoFrame f){ f.x=Composer.Bound(v,0,100-f.w); }); };

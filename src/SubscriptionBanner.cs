@@ -34,7 +34,7 @@ internal sealed class SubscriptionBanner : Control
         this.title = title;
         this.active = active;
         // Inactive subscriptions get a "Get started" call to action instead.
-        this.manage.Text = active ? "Subscription" : "Get started";
+        this.manage.Text = active ? "Manage subscription" : "Get started";
         this.Invalidate();
     }
 
