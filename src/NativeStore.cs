@@ -36,7 +36,7 @@ public sealed class NativeStore{
   /// Keeps the file's own bytes when its extension passes SafeTemplatePath. Any other image that
   /// decodes (BMP, GIF, TIFF) is re-encoded to PNG, so backups and studio.json accept its path.
   /// </summary>
-  public string ImportTemplate(string source){byte[] b=File.ReadAllBytes(source);ValidateImage(b,10000000);string rel="Templates/"+Guid.NewGuid().ToString("N")+Path.GetExtension(source).ToLowerInvariant();if(!SafeTemplatePath(rel)){rel=Path.ChangeExtension(rel,".png");using(MemoryStream ms=new MemoryStream(b))using(var img=Image.FromStream(ms))using(MemoryStream png=new MemoryStream()){img.Save(png,ImageFormat.Png);b=png.ToArray();}}AtomicWrite(Resolve(rel),b);return rel;}
+  public string ImportTemplate(string source){byte[] b=File.ReadAllBytes(source);ValidateImage(b,10000000);string rel="Templates/"+Guid.NewGuid().ToString("N")+Path.GetExtension(source).ToLowerInvariant();if(!SafeTemplatePath(rel)){rel=Path.ChangeExtension(rel,".png");using(MemoryStream ms=new MemoryStream(b))using(var img=new Bitmap(ms))b=Composer.Png(img);}AtomicWrite(Resolve(rel),b);return rel;}
   /// <summary>
   /// Checks the byte size before decoding and the pixel count after. The multiply is done in long
   /// so that large dimensions cannot overflow int.
